@@ -295,7 +295,7 @@ namespace McRoomLauncher
                     iv.HasInheritsFrom = detail.InheritsFrom != null && detail.InheritsFrom.Length > 0;
 
                     iv.Size = DirSize(dirs[i]);
-                    iv.Complete = CheckComplete(paths, dirName, detail);
+                    iv.Complete = IsComplete(paths, dirName);
 
                     list.Add(iv);
                 }

@@ -302,6 +302,7 @@ namespace McRoomLauncher
             if (s == "libraries") return "下载依赖库";
             if (s == "assets") return "下载资源文件";
             if (s == "logconfig") return "下载日志配置";
+            if (s == "loader") return "安装加载器";
             if (s == "done") return "完成";
             return stage;
         }

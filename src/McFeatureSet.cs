@@ -1,7 +1,7 @@
 namespace McRoomLauncher
 {
     /// <summary>
-    /// version.json 规则里的 features 开关（McRules.Allow 按名字对照）；默认全部关闭。
+    /// The launch's feature flags that rules with "features" test; all off by default.
     /// </summary>
     public class McFeatureSet
     {

@@ -41,7 +41,7 @@ namespace McRoomLauncher
             // ---- 参数属性 ----
             string playerName = McUtil.SafeName(o.PlayerName, 16);
             if (playerName.Length == 0) playerName = "Player";
-            string uuid = McUtil.SafeName(o.Uuid, 32);
+            string uuid = McUtil.SafeName(o.Uuid, 36);
             // When no UUID is supplied, it is derived from the sanitized name. The same name
             // therefore always maps to the same offline UUID.
             if (uuid.Length == 0) uuid = GenerateOfflineUuid(playerName);
@@ -119,6 +119,7 @@ namespace McRoomLauncher
             vars["classpath_separator"] = ";";
             vars["launcher_name"] = launcherName;
             vars["launcher_version"] = launcherVersion;
+            vars["version_name"] = detail.Id == null ? "" : detail.Id;
             McArgs.Expand(detail.JvmArgs, vars, features, a);
 
             // User JVM options must come before the main class. Anything after mainClass would be

@@ -188,7 +188,7 @@ namespace McRoomLauncher
             try
             {
                 int m = FileVersionInfo.GetVersionInfo(exe).ProductMajorPart;
-                if (m > 0) return m == 1 ? 8 : m;
+                if (m > 0) return m;
             }
             catch { }
             try

@@ -242,7 +242,7 @@ namespace McRoomLauncher
             btnMobile.MinWidth = 112;
             btnMobile.Margin = new Thickness(10, 0, 0, 0);
             btnMobile.ToolTip = "用默认浏览器下载安卓安装包（手机用户在手机上打开同一地址也能直接装）："
-                + "http://203.0.113.10/dl/android/mcroom-assistant-latest.apk";
+                + PortalClient.Base + "/dl/android/mcroom-assistant-latest.apk";
             AutomationProperties.SetAutomationId(btnMobile, "home-download-mobile");
             btnMobile.Click += (s, e) =>
             {
@@ -250,7 +250,7 @@ namespace McRoomLauncher
                 {
                     // UseShellExecute makes the shell open the link in the default browser. Any
                     // failure is swallowed, so the click then does nothing visible.
-                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("http://203.0.113.10/dl/android/mcroom-assistant-latest.apk")
+                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(PortalClient.Base + "/dl/android/mcroom-assistant-latest.apk")
                     {
                         UseShellExecute = true,
                     });

@@ -23,7 +23,8 @@ namespace McRoomLauncher
             u.Nickname = MiniJson.Str(o, "nickname");
             string role = MiniJson.Str(o, "role").Trim();
             if (role.Length > 0) u.Role = role;
-            u.HasPassword = MiniJson.Bool(o, "hasPassword");
+            // 有的回包只在顶层给 hasPassword（自动登录也走这里，LoginWindow 另外又算了一遍）
+            u.HasPassword = MiniJson.Bool(o, "hasPassword") || MiniJson.Bool(body, "hasPassword");
             return u;
         }
 

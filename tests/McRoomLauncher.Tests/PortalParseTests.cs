@@ -38,6 +38,7 @@ namespace McRoomLauncher.Tests
             Assert.Equal("12345", u.Qq);
             Assert.Equal("user", u.Role);
             Assert.True(u.HasPassword);
+            Assert.True(PortalParse.User("{\"user\":{\"qq\":\"1\"},\"hasPassword\":true}").HasPassword);
             Assert.Equal("", PortalParse.User(null).Qq);
             Assert.Equal("", PortalParse.LoginToken("{\"user\":{\"token\":\"x\"}}"));
         }

@@ -1154,36 +1154,6 @@ namespace McRoomLauncher
             return sb.ToString();
         }
 
-        // 从一段 JSON 数组文本里抠出所有字符串值
-        public static List<string> Strings(string arrayBody)
-        {
-            List<string> outList = new List<string>();
-            if (arrayBody == null) return outList;
-            int i = 0;
-            while (i < arrayBody.Length)
-            {
-                int open = arrayBody.IndexOf('"', i);
-                if (open < 0) break;
-                StringBuilder sb = new StringBuilder();
-                int j = open + 1;
-                while (j < arrayBody.Length && arrayBody[j] != '"')
-                {
-                    if (arrayBody[j] == '\\' && j + 1 < arrayBody.Length)
-                    {
-                        j++;
-                        sb.Append(arrayBody[j]);
-                    }
-                    else sb.Append(arrayBody[j]);
-                    j++;
-                }
-                outList.Add(sb.ToString());
-                // Continuing after the closing quote means the next search starts outside this
-                // string. An unterminated string ends the loop because j has reached the end.
-                i = j + 1;
-            }
-            return outList;
-        }
-
         // ——— 把 markdown 转成一段易读的纯文本 ———
         public static string PlainText(string md)
         {

@@ -1,0 +1,40 @@
+using System;
+using System.IO;
+using McRoomLauncher;
+using Xunit;
+
+namespace McRoomLauncher.Tests
+{
+    // The entry point: a start with the apply flag goes to UpdateApplier.Run before any WPF is
+    // touched (WPF isn't there under Mono, so reaching the window would fail the test).
+    public class AppEntryTests : IDisposable
+    {
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "app-entry-" + Guid.NewGuid().ToString("N"));
+
+        public void Dispose()
+        {
+            try { Directory.Delete(dir, true); } catch { }
+        }
+
+        [Fact]
+        public void ApplyFlagStartCopiesThePayloadWithoutTheWindow()
+        {
+            string src = Path.Combine(dir, "payload");
+            string dst = Path.Combine(dir, "install");
+            Directory.CreateDirectory(Path.Combine(src, "lib"));
+            Directory.CreateDirectory(dst);
+            File.WriteAllText(Path.Combine(src, "lib", "a.txt"), "new");
+            File.WriteAllText(Path.Combine(dst, "old.txt"), "kept");
+            string log = Path.Combine(dir, "apply.log");
+
+            int rc = App.Main(new string[] { UpdateService.ApplyFlag, "--pid", "0", "--src", src, "--dst", dst,
+                "--exe", "absent.exe", "--log", log });
+
+            Assert.Equal("new", File.ReadAllText(Path.Combine(dst, "lib", "a.txt")));
+            Assert.Equal("kept", File.ReadAllText(Path.Combine(dst, "old.txt")));
+            // There is no exe in the payload to restart, so the run reports failure after copying.
+            Assert.Equal(1, rc);
+            Assert.Contains("找不到主程序", File.ReadAllText(log));
+        }
+    }
+}

@@ -6,7 +6,9 @@ using Xunit;
 namespace McRoomLauncher.Tests
 {
     // The entry point: a start with the apply flag goes to UpdateApplier.Run before any WPF is
-    // touched (WPF isn't there under Mono, so reaching the window would fail the test).
+    // touched (WPF isn't there under Mono, so reaching the window would fail the test). The applier
+    // writes through Settings' static paths, as UpdateServiceTests set them: same collection.
+    [Collection("PortalClient statics")]
     public class AppEntryTests : IDisposable
     {
         private readonly string dir = Path.Combine(Path.GetTempPath(), "app-entry-" + Guid.NewGuid().ToString("N"));

@@ -4,92 +4,88 @@ using Xunit;
 
 namespace McRoomLauncher.Tests
 {
-    // The portal's /api/res/* replies, read the way PanelRes reads them: Section + Objects + Parse.
+    // The portal stand-in's /api/res/* replies, read the way PanelRes reads them: Section + Objects + Parse.
+    [Collection("PortalClient.Base")]
     public class ResParseTests
     {
+        public ResParseTests(PortalStub portal) { PortalClient.Base = portal.Base; }
+
         [Fact]
-        public void SearchHitsKeepTheirOwnKeysNotNestedOnes()
+        public void SearchProjectAndVersionsFromThePortal()
         {
-            string body = "{\"ok\":true,\"total\":2,\"hits\":[" +
-                "{\"gallery\":[{\"title\":\"shot\",\"slug\":\"x\"}],\"slug\":\"sodium\",\"project_id\":\"AANobbMI\"," +
-                "\"title\":\"Sodium\",\"title_zh\":\"钠\",\"project_type\":\"mod\",\"description\":\"fast\"," +
-                "\"author\":\"jelly\",\"downloads\":123456,\"icon_url\":\"https://cdn/x.png\",\"date_modified\":\"2025-03-01T10:00:00Z\"}," +
-                "{\"projectId\":\"P2\",\"name\":\"Camel\",\"titleZh\":\"驼峰\",\"type\":\"shader\",\"iconUrl\":\"u\",\"updated\":\"2024-01-02\"}]}";
+            PortalReply r = PortalClient.ResGet("/api/res/search?type=mod&sort=downloads&limit=20&offset=0&q=");
+            Assert.True(r.Ok, r.Error);
             List<ResItem> hits = new List<ResItem>();
-            foreach (string o in MiniJson.Objects(MiniJson.Section(body, "hits"))) hits.Add(ResItem.Parse(o));
-
+            foreach (string o in MiniJson.Objects(MiniJson.Section(r.Body, "hits"))) hits.Add(ResItem.Parse(o));
             Assert.Equal(2, hits.Count);
-            ResItem a = hits[0];
-            Assert.Equal("sodium", a.Key);
-            Assert.Equal("Sodium", a.TitleText);
-            Assert.Equal("钠", a.TitleZh);
-            Assert.Equal("mod", a.Type);
-            Assert.Equal("jelly", a.Author);
-            Assert.Equal(123456, a.Downloads);
-            Assert.Equal("https://cdn/x.png", a.IconUrl);
-            Assert.Equal("2025-03-01T10:00:00Z", a.Updated);
-            ResItem b = hits[1];
-            Assert.Equal("P2", b.Key);
-            Assert.Equal("Camel", b.TitleText);
-            Assert.Equal("驼峰", b.TitleZh);
-            Assert.Equal("shader", b.Type);
-            Assert.Equal("2024-01-02", b.Updated);
-            Assert.Equal("", b.Description);
-        }
+            ResItem h = hits[0];
+            Assert.Equal("swift-chunks", h.Key);
+            Assert.Equal("Swift Chunks", h.TitleText);
+            Assert.Equal("快速区块", h.TitleZh);
+            Assert.Equal("mod", h.Type);
+            Assert.Equal("blockwright", h.Author);
+            Assert.Equal(182000, h.Downloads);
+            Assert.Equal("2025-11-02T08:00:00Z", h.Updated);
+            Assert.Equal("cozy-minimap", hits[1].Key);
 
-        [Fact]
-        public void ProjectReadsListsLicenceAndBuildsThePageUrl()
-        {
-            string body = "{\"ok\":true,\"project\":{\"slug\":\"sodium\",\"title\":\"Sodium\",\"description\":\"fast\"," +
-                "\"description_zh\":\"更快\",\"body\":\"# Hi\\nline\",\"project_type\":\"mod\",\"downloads\":99,\"followers\":7," +
-                "\"authors\":[\"jelly\",\"cat\"],\"license\":{\"id\":\"LGPL-3.0\",\"name\":\"GNU LGPL\"}," +
-                "\"game_versions\":[\"1.20.1\",\"1.21\"],\"loaders\":[\"fabric\",\"quilt\"]}}";
-            ResProject p = ResProject.Parse(MiniJson.Section(body, "project"));
+            PortalReply pr = PortalClient.ResGet("/api/res/project?id=swift-chunks");
+            Assert.True(pr.Ok, pr.Error);
+            ResProject p = ResProject.Parse(MiniJson.Section(pr.Body, "project"));
+            Assert.Equal("Swift Chunks", p.Title);
+            Assert.Equal("让低配电脑更快加载和渲染区块。", p.DescZh);
+            Assert.StartsWith("# Swift Chunks\n", p.Body);
+            Assert.Equal(3100, p.Followers);
+            Assert.Equal(new List<string> { "blockwright", "tessa" }, p.Authors);
+            Assert.Equal("MIT License", p.LicenseName);
+            Assert.Equal(new List<string> { "1.20.1", "1.21.1" }, p.GameVersions);
+            Assert.Equal(new List<string> { "fabric", "neoforge" }, p.Loaders);
+            // page_url is empty: the project's page is built from its type and slug
+            Assert.Equal("https://modrinth.com/mod/swift-chunks", p.PageUrl);
 
-            Assert.Equal("Sodium", p.Title);
-            Assert.Equal("更快", p.DescZh);
-            Assert.Equal("# Hi\nline", p.Body);
-            Assert.Equal(7, p.Followers);
-            Assert.Equal(new List<string> { "jelly", "cat" }, p.Authors);
-            Assert.Equal("GNU LGPL", p.LicenseName);
-            Assert.Equal(new List<string> { "1.20.1", "1.21" }, p.GameVersions);
-            Assert.Equal(new List<string> { "fabric", "quilt" }, p.Loaders);
-            Assert.Equal("https://modrinth.com/mod/sodium", p.PageUrl);
-
-            ResProject flat = ResProject.Parse("{\"id\":\"abc\",\"author\":\"solo\",\"license\":\"MIT\",\"url\":\"https://x.test/p/abc\"}");
-            Assert.Equal("", flat.Title);
-            Assert.Equal("abc", flat.TitleText);
-            Assert.Equal(new List<string> { "solo" }, flat.Authors);
-            Assert.Equal("MIT", flat.LicenseName);
-            Assert.Equal("https://x.test/p/abc", flat.PageUrl);
-        }
-
-        [Fact]
-        public void VersionTakesThePrimaryFileElseTheFirstElseFlatKeys()
-        {
-            string body = "{\"ok\":true,\"versions\":[" +
-                "{\"id\":\"v1\",\"version_number\":\"0.5.3\",\"name\":\"Sodium 0.5.3\",\"version_type\":\"release\"," +
-                "\"date_published\":\"2024-05-01T00:00:00Z\",\"game_versions\":[\"1.20.1\"],\"loaders\":[\"fabric\"]," +
-                "\"files\":[{\"url\":\"https://cdn/a-sources.jar\",\"filename\":\"a-sources.jar\",\"size\":10,\"primary\":false}," +
-                "{\"url\":\"https://cdn/a.jar\",\"filename\":\"a.jar\",\"size\":2048,\"primary\":true}]}," +
-                "{\"id\":\"v2\",\"version_number\":\"0.6\",\"files\":[{\"url\":\"https://cdn/b.jar\",\"filename\":\"b.jar\",\"size\":5}]}," +
-                "{\"id\":\"v3\",\"type\":\"beta\",\"fileUrl\":\"https://cdn/c.jar\",\"fileName\":\"c.jar\",\"fileSize\":77}]}";
+            PortalReply vr = PortalClient.ResGet("/api/res/versions?project=swift-chunks&limit=10");
+            Assert.True(vr.Ok, vr.Error);
             List<ResVersion> vs = new List<ResVersion>();
-            foreach (string o in MiniJson.Objects(MiniJson.Section(body, "versions"))) vs.Add(ResVersion.Parse(o));
+            foreach (string o in MiniJson.Objects(MiniJson.Section(vr.Body, "versions"))) vs.Add(ResVersion.Parse(o));
+            Assert.Equal(2, vs.Count);
+            ResVersion v = vs[1];
+            Assert.Equal("0.6.0-beta.1", v.VersionNumber);
+            Assert.Equal("Swift Chunks 0.6.0 beta 1", v.DisplayName);
+            Assert.Equal("beta", v.Type);
+            Assert.Equal("2025-08-20T08:00:00Z", v.Published);
+            Assert.Equal(new List<string> { "fabric" }, v.Loaders);
+            Assert.Equal("swift-chunks-0.6.0-beta.1.jar", v.FileName);
+            Assert.Equal(900001, v.FileSize);
+            // the portal's own /dl/ path becomes an address under the portal
+            Assert.Equal(PortalClient.Base.TrimEnd('/') + "/dl/res/swift-chunks-0.6.0-beta.1.jar", v.FileUrl);
+        }
 
-            Assert.Equal(3, vs.Count);
-            Assert.Equal("Sodium 0.5.3", vs[0].DisplayName);
-            Assert.Equal("release", vs[0].Type);
-            Assert.Equal("https://cdn/a.jar", vs[0].FileUrl);
-            Assert.Equal("a.jar", vs[0].FileName);
-            Assert.Equal(2048, vs[0].FileSize);
-            Assert.Equal(new List<string> { "fabric" }, vs[0].Loaders);
-            Assert.Equal("0.6", vs[1].DisplayName);
-            Assert.Equal("b.jar", vs[1].FileName);
-            Assert.Equal("v3", vs[2].DisplayName);
-            Assert.Equal("beta", vs[2].Type);
-            Assert.Equal("https://cdn/c.jar", vs[2].FileUrl);
-            Assert.Equal(77, vs[2].FileSize);
+        [Fact]
+        public void OtherKeySpellingsAndFileShapes()
+        {
+            ResItem h = ResItem.Parse("{\"gallery\":[{\"slug\":\"nested\"}],\"projectId\":\"P2\",\"name\":\"Camel\",\"titleZh\":\"驼峰\",\"updated\":\"2024-01-02\"}");
+            Assert.Equal("P2", h.Key);
+            Assert.Equal("Camel", h.TitleText);
+            Assert.Equal("驼峰", h.TitleZh);
+            Assert.Equal("2024-01-02", h.Updated);
+
+            ResProject p = ResProject.Parse("{\"id\":\"abc\",\"author\":\"solo\",\"license\":\"MIT\",\"url\":\"https://x.test/p/abc\"}");
+            Assert.Equal("", p.Title);
+            Assert.Equal("abc", p.TitleText);
+            Assert.Equal(new List<string> { "solo" }, p.Authors);
+            Assert.Equal("MIT", p.LicenseName);
+            Assert.Equal("https://x.test/p/abc", p.PageUrl);
+
+            ResVersion primary = ResVersion.Parse("{\"id\":\"v1\",\"files\":[{\"url\":\"https://cdn/src.jar\",\"filename\":\"src.jar\",\"size\":1}," +
+                "{\"url\":\"https://cdn/a.jar\",\"filename\":\"a.jar\",\"size\":2048,\"primary\":true}]}");
+            Assert.Equal("v1", primary.DisplayName);
+            Assert.Equal("https://cdn/a.jar", primary.FileUrl);
+            Assert.Equal(2048, primary.FileSize);
+            ResVersion first = ResVersion.Parse("{\"id\":\"v2\",\"files\":[{\"url\":\"https://cdn/b.jar\",\"filename\":\"b.jar\"},{\"url\":\"https://cdn/c.jar\"}]}");
+            Assert.Equal("b.jar", first.FileName);
+            ResVersion flat = ResVersion.Parse("{\"id\":\"v3\",\"versionNumber\":\"3.0\",\"fileUrl\":\"https://cdn/d.jar\",\"fileName\":\"d.jar\",\"fileSize\":77}");
+            Assert.Equal("3.0", flat.DisplayName);
+            Assert.Equal("https://cdn/d.jar", flat.FileUrl);
+            Assert.Equal(77, flat.FileSize);
         }
 
         [Fact]
@@ -100,11 +96,11 @@ namespace McRoomLauncher.Tests
                 ResItem h = ResItem.Parse(bad);
                 ResProject p = ResProject.Parse(bad);
                 ResVersion v = ResVersion.Parse(bad);
-                Assert.NotNull(h.Key);
+                Assert.Equal("", h.Key + h.TitleText + h.Updated);
                 Assert.Equal(0, p.Authors.Count + p.GameVersions.Count + p.Loaders.Count);
-                Assert.NotNull(p.PageUrl);
+                Assert.Equal("", p.PageUrl);
                 Assert.Equal(0, v.GameVersions.Count + v.Loaders.Count);
-                Assert.NotNull(v.FileUrl);
+                Assert.Equal("", v.FileUrl + v.DisplayName);
             }
         }
     }

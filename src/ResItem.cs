@@ -199,9 +199,6 @@ namespace McRoomLauncher
                     v.FileName = ResItem.First(json, "file_name", "fileName");
                     v.FileSize = MiniJson.Int(json, "file_size", MiniJson.Int(json, "fileSize", 0));
                 }
-                // 门户自己的文件给的是 "/dl/..." 相对地址：换成门户下的绝对地址，浏览器才打得开
-                string abs, kind;
-                if (v.FileUrl.StartsWith("/", StringComparison.Ordinal) && PortalClient.ResolveUpdateUrl(v.FileUrl, out abs, out kind)) v.FileUrl = abs;
             }
             catch { }
             return v;

@@ -93,6 +93,8 @@ namespace PortalStub
                 string auth = ctx.Request.Headers["Authorization"] ?? "";
                 string token = auth.StartsWith("Bearer ", StringComparison.Ordinal) ? auth.Substring(7).Trim() : "";
                 lock (gate) reply = Route(ctx.Request.HttpMethod + " " + path, ctx.Request.QueryString, body, token, out status);
+                // 资源文件放在 /dl/res/ 下：给出本机的绝对地址，像真门户给的下载地址一样
+                reply = reply.Replace("\"url\": \"/dl/", "\"url\": \"http://" + ctx.Request.Url.Authority + "/dl/");
             }
             catch (Exception ex)
             {

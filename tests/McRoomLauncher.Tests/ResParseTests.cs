@@ -55,7 +55,6 @@ namespace McRoomLauncher.Tests
             Assert.Equal(new List<string> { "fabric" }, v.Loaders);
             Assert.Equal("swift-chunks-0.6.0-beta.1.jar", v.FileName);
             Assert.Equal(900001, v.FileSize);
-            // the portal's own /dl/ path becomes an address under the portal
             Assert.Equal(PortalClient.Base.TrimEnd('/') + "/dl/res/swift-chunks-0.6.0-beta.1.jar", v.FileUrl);
         }
 

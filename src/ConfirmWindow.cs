@@ -16,8 +16,6 @@ namespace McRoomLauncher
         private readonly Button btnOk;
         private readonly Button btnCancel;
 
-        public bool Confirmed;
-
         public ConfirmWindow(string title, string message, string okText, string cancelText)
         {
             Title = title ?? "";
@@ -115,7 +113,6 @@ namespace McRoomLauncher
 
         private void Finish(bool ok)
         {
-            Confirmed = ok;
             // DialogResult 只在 ShowDialog 打开时可设
             try { DialogResult = ok; } catch { }
             try { Close(); } catch { }

@@ -171,9 +171,9 @@ namespace McRoomLauncher
             ResVersion v = new ResVersion();
             try
             {
-                v.Id = ResItem.First(json, "id", "version_id", "versionId");
+                v.Id = ResItem.First(json, "id");
                 v.VersionNumber = ResItem.First(json, "version_number", "versionNumber");
-                v.DisplayName = ResItem.First(json, "name", "display_name", "displayName");
+                v.DisplayName = ResItem.First(json, "name");
                 if (v.DisplayName.Length == 0) v.DisplayName = v.VersionNumber.Length > 0 ? v.VersionNumber : v.Id;
                 v.Type = ResItem.First(json, "version_type", "versionType", "type");
                 v.Published = ResItem.First(json, "date_published", "datePublished", "published");
@@ -190,7 +190,7 @@ namespace McRoomLauncher
                 if (file.Length > 0)
                 {
                     v.FileUrl = ResItem.First(file, "url");
-                    v.FileName = ResItem.First(file, "filename", "file_name", "fileName", "name");
+                    v.FileName = ResItem.First(file, "filename");
                     v.FileSize = MiniJson.Int(file, "size", 0);
                 }
                 else

@@ -111,8 +111,7 @@ namespace McRoomLauncher
             lock (gate)
             {
                 if (my != gen) return;     // Stop 过了，或者已经换了新进程
-                proc = null;
-                online = wasOnline;
+                online = wasOnline;        // proc 留着：下一次 Stop（断开或重连）把它 Dispose 掉
             }
             Tell("进程退出 code " + code);
             SetState(my, online ? FrpcState.Offline : FrpcState.Failed);

@@ -304,10 +304,11 @@ namespace McRoomLauncher
             }
         }
 
-        // 引号包起来；去掉结尾的 \，否则 "C:\x\" 会把收尾的引号吞掉
+        // 引号包起来；结尾的 \ 写成双份，否则 "C:\x\" 会把收尾的引号吞掉（剪掉则盘符根 "E:\" 变成 "E:"）
         private static string Quote(string s)
         {
-            return "\"" + (s == null ? "" : s.TrimEnd('\\')) + "\"";
+            s = s ?? "";
+            return "\"" + s + new string('\\', s.Length - s.TrimEnd('\\').Length) + "\"";
         }
 
         // ---------- 静态小工具 ----------

@@ -34,9 +34,9 @@ namespace FrpcStub
                 return 1;
             }
             Log("I", "try to connect to server " + serverAddr + ":" + serverPort);
-            if (!IsLoopback(serverAddr))
+            if (!IsLoopback(serverAddr) || !IsLoopback(localIP))
             {
-                Log("E", "login to the server failed: " + serverAddr + " is not 127.0.0.1 (this stand-in stays on this machine)");
+                Log("E", "login to the server failed: " + serverAddr + " / " + localIP + " is not 127.0.0.1 (this stand-in stays on this machine)");
                 return 1;
             }
             Log("I", "login to server success (stand-in: no frps, the proxy listens here)");
@@ -53,7 +53,7 @@ namespace FrpcStub
             {
                 TcpClient inbound = l.AcceptTcpClient();
                 TcpClient local = new TcpClient();
-                try { local.Connect(IsLoopback(localIP) ? IPAddress.Loopback : IPAddress.Parse(localIP), localPort); }
+                try { local.Connect(IPAddress.Loopback, localPort); }
                 catch (Exception ex)
                 {
                     Log("W", "[" + name + "] connect to local service [" + localIP + ":" + localPort + "] error: " + ex.Message);

@@ -43,11 +43,7 @@ namespace McRoomLauncher
             d.ComplianceLevel = (int)Long(root, "complianceLevel");
 
             JsonValue downloads = root.Get("downloads");
-            if (downloads != null && downloads.Get("client") != null)
-            {
-                d.Client = FileRef(downloads.Get("client"));
-                d.Client.Id = "client";
-            }
+            if (downloads != null && downloads.Get("client") != null) d.Client = FileRef(downloads.Get("client"));
 
             JsonValue ai = root.Get("assetIndex");
             if (ai != null)

@@ -78,7 +78,6 @@ namespace McRoomLauncher.Tests
             Assert.Equal(1, d.ComplianceLevel);
             Assert.True(d.HasJavaVersion);
             Assert.Equal(17, d.Java.Major);
-            Assert.Equal("client", d.Client.Id);
             Assert.Equal(12, d.Client.Size);
             Assert.Equal("client-1.12.xml", d.Logging.File.Id);
             Assert.Equal("-Dlog4j.configurationFile=${path}", d.Logging.Argument);

@@ -3,6 +3,9 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows;
 
+// 文件版本取自 AppInfo.Version，更新报告里「版本 旧 → 新」读的就是它
+[assembly: System.Reflection.AssemblyFileVersion(McRoomLauncher.AppInfo.Version)]
+
 namespace McRoomLauncher
 {
     /// <summary>

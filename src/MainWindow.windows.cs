@@ -1921,7 +1921,10 @@ namespace McRoomLauncher
                 // Versions without quick-play get the target written into servers.dat, and the
                 // quick-join argument is then left empty. If the write fails the argument is still
                 // passed.
-                if (joinTarget.Length > 0 && !HasQuickPlayMultiplayerArg(detail))
+                // A loader version declares its game arguments in its parent, so the merged version
+                // is checked.
+                McResolvedVersion merged = joinTarget.Length > 0 ? McInherit.Resolve(paths, detail, out err) : null;
+                if (joinTarget.Length > 0 && !HasQuickPlayMultiplayerArg(merged != null ? merged.Detail : detail))
                 {
                     try
                     {
@@ -2296,8 +2299,8 @@ namespace McRoomLauncher
         }
 
         /// <summary>
-        /// Same flow as Forge, for NeoForge; the resulting id is found by the "neoforge" marker in
-        /// folder names.
+        /// Same flow as Forge, for NeoForge; the resulting id is the folder "neoforge-" + the
+        /// installed version.
         /// </summary>
         private void InstallNeoForge(string mcVersion)
         {
@@ -2359,7 +2362,7 @@ namespace McRoomLauncher
                     if (versions != null) versions.SetBusy(false);
                     if (ok)
                     {
-                        string id = FindLoaderVersionId(mc, "neoforge");
+                        string id = File.Exists(paths.VersionJson("neoforge-" + nfVer)) ? "neoforge-" + nfVer : "";
                         string hint = id.Length > 0 ? ("NeoForge 装好了：" + id + "。回「启动」页选它启动。") : ("NeoForge " + nfVer + " 安装器跑完了，刷新版本列表看看。");
                         if (versions != null) versions.SetFabricMessage(hint, MsgKind.Good);
                         Msg(hint, MsgKind.Good);
@@ -2504,32 +2507,6 @@ namespace McRoomLauncher
                 if (System.IO.File.Exists(sib)) return sib;
             }
             return System.IO.File.Exists(t) ? t : "";
-        }
-
-        /// <summary>
-        /// Scans version folders whose names contain the marker and either the MC version or a
-        /// "neoforge-" prefix. A match needs a JSON with the folder's name. With several matches,
-        /// the last one in enumeration order is used.
-        /// </summary>
-        private string FindLoaderVersionId(string mc, string marker)
-        {
-            try
-            {
-                McPaths paths = McPaths.Create();
-                if (!Directory.Exists(paths.VersionsDir)) return "";
-                string[] dirs = Directory.GetDirectories(paths.VersionsDir);
-                string pick = "";
-                for (int i = 0; i < dirs.Length; i++)
-                {
-                    string name = System.IO.Path.GetFileName(dirs[i]);
-                    if (name.IndexOf(marker, StringComparison.OrdinalIgnoreCase) < 0) continue;
-                    if (mc.Length > 0 && name.IndexOf(mc, StringComparison.OrdinalIgnoreCase) < 0
-                        && !name.StartsWith("neoforge-", StringComparison.OrdinalIgnoreCase)) continue;
-                    if (File.Exists(System.IO.Path.Combine(dirs[i], name + ".json"))) pick = name;
-                }
-                return pick;
-            }
-            catch { return ""; }
         }
 
         /// <summary>
@@ -2717,9 +2694,9 @@ namespace McRoomLauncher
             settingsPage.ApplyTo(settings);
             try
             {
-                settings.Save();
+                SaveSettings();
                 settingsPage.SetMessage("设置已保存。改了 Java / 内存后，下次启动游戏生效。", MsgKind.Good);
-                ApplySettingsToUi();
+                RefreshPanels();
             }
             catch (Exception ex)
             {

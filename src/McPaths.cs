@@ -29,8 +29,8 @@ namespace McRoomLauncher
             {
                 Settings.InitPathsIfNeeded();
                 data = Path.GetFullPath(Settings.DataDir);
-                // 粘贴来的路径可能带着引号
-                dir = Settings.Load().McGameDir.Trim().Trim('"').Trim();
+                // ReadKey 与 Save 共用一把锁；粘贴来的路径可能带着引号
+                dir = Settings.ReadKey("mcdir").Trim('"').Trim();
                 if (dir.Length > 0) dir = Path.GetFullPath(Path.Combine(data, dir));
             }
             catch

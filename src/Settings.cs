@@ -260,9 +260,11 @@ namespace McRoomLauncher
                     sb.Append("autologin=").Append(AutoLogin ? "true" : "false").Append("\r\n");
                     sb.Append("autopassword=").Append(autoRow ? Creds.ProtectPassword(Password) : "").Append("\r\n");
                     if (!string.IsNullOrWhiteSpace(PanelOverride)) sb.Append("panel=").Append(PanelOverride.Trim()).Append("\r\n");
-                    // When UpdateSource is empty the key is left out. A value written by UpdateKey
-                    // is then dropped by the next Save.
-                    if (!string.IsNullOrEmpty(UpdateSource)) sb.Append("updatesource").Append("=").Append(UpdateSource).Append("\r\n");
+                    // UpdateService writes these two with UpdateKey: kept as the file holds them.
+                    string src = ReadKey(AppInfo.UpdateSourcePrefName);
+                    string srcVer = ReadKey(AppInfo.UpdateSourceVerPrefName);
+                    if (src.Length > 0) sb.Append(AppInfo.UpdateSourcePrefName).Append("=").Append(src).Append("\r\n");
+                    if (srcVer.Length > 0) sb.Append(AppInfo.UpdateSourceVerPrefName).Append("=").Append(srcVer).Append("\r\n");
                     // ---- 联机游戏启动 ----
                     // McGameDir / McJavaPath / McJvmArgs / McLastVersion / McPlayerName：空则省略
                     // McMemoryMb：0 则省略

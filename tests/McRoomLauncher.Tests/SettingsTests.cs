@@ -38,6 +38,22 @@ namespace McRoomLauncher.Tests
         }
 
         [Fact]
+        public void SaveKeepsTheUpdateSourceThatUpdateKeyWrote()
+        {
+            using (TempDir d = new TempDir())
+            {
+                Settings.SettingsPath = d.File("启动器设置.txt");
+                Settings s = Settings.Load();
+                Settings.UpdateKey("updatesource", "server");
+                Settings.UpdateKey("updatesourcever", "3.8.4");
+                Settings.Load().Save();
+                s.Save();
+                Assert.Equal("server", Settings.ReadKey("updatesource"));
+                Assert.Equal("3.8.4", Settings.ReadKey("updatesourcever"));
+            }
+        }
+
+        [Fact]
         public void LoadOfBlobsThatDoNotDecryptLogsOutAndTurnsAutoLoginOff()
         {
             using (TempDir d = new TempDir())

@@ -40,6 +40,13 @@ namespace McRoomLauncher.Tests
         }
 
         [Fact]
+        public void TheBuiltExeCarriesAppInfoVersionForTheReport()
+        {
+            string exe = typeof(AppInfo).Assembly.Location;
+            Assert.Equal(AppInfo.Version, System.Diagnostics.FileVersionInfo.GetVersionInfo(exe).FileVersion);
+        }
+
+        [Fact]
         public void MissingPayloadStopsBeforeTouchingTheInstall()
         {
             using (TempDir d = new TempDir())

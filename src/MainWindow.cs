@@ -873,7 +873,6 @@ namespace McRoomLauncher
             if (ok == true && w.Succeeded)
             {
                 string rememberPassword = w.ViaPassword ? w.SavedPassword : null;
-                w.User.HasPassword = w.HasPassword;
                 ApplyLogin(w.Token, w.User, rememberPassword);
                 return;
             }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Text;
 
 namespace McRoomLauncher
@@ -103,7 +102,6 @@ namespace McRoomLauncher
             Tag t = new Tag();
             t.Type = TagString;
             t.Raw = Encode(value);
-            if (t.Raw.Length > 65535) throw new ArgumentException("字符串太长：" + key);
             int at = compound.Names.IndexOf(key);
             if (at >= 0) compound.Items[at] = t;
             else { compound.Names.Add(key); compound.Items.Add(t); }
@@ -114,13 +112,6 @@ namespace McRoomLauncher
             try
             {
                 Stream s = new MemoryStream(data);
-                if (data.Length >= 2 && data[0] == 0x1F && data[1] == 0x8B)
-                {
-                    MemoryStream plain = new MemoryStream();
-                    using (GZipStream gz = new GZipStream(s, CompressionMode.Decompress)) gz.CopyTo(plain);
-                    plain.Position = 0;
-                    s = plain;
-                }
                 if (ReadByte(s) != TagCompound) throw new InvalidDataException("servers.dat 的根不是复合标签");
                 rootName = Decode(ReadBytes(s, ReadU16(s)));
                 return ReadPayload(s, TagCompound, 0);

@@ -5,7 +5,7 @@ using System.Text;
 namespace McRoomLauncher
 {
     // 门户 /api/res/* 代理回包里的三种对象：搜索结果一条、项目详情、项目的一个版本。
-    // 门户会改写上游数据，所以每个字段先认 snake_case，再认 camelCase，取第一个非空值。
+    // 键名按门户改写后的回包（snake_case）；有几个键可选时取第一个非空值。
     // Parse 拿到的是单个对象的原文；坏 JSON / 缺键一律给默认值，从不抛异常。
 
     /// <summary>/api/res/search 的 hits[] 里一条。</summary>
@@ -26,16 +26,16 @@ namespace McRoomLauncher
             ResItem h = new ResItem();
             try
             {
-                h.Key = First(json, "slug", "project_id", "projectId", "id", "key");
-                h.TitleText = First(json, "title", "name");
+                h.Key = First(json, "slug");
+                h.TitleText = First(json, "title");
                 if (h.TitleText.Length == 0) h.TitleText = h.Key;
-                h.TitleZh = First(json, "title_zh", "titleZh", "name_zh", "zh_name");
-                h.Type = First(json, "project_type", "projectType", "type");
-                h.Description = First(json, "description", "summary");
+                h.TitleZh = First(json, "title_zh");
+                h.Type = First(json, "project_type");
+                h.Description = First(json, "description");
                 h.Author = First(json, "author");
                 h.Downloads = MiniJson.Int(json, "downloads", 0);
-                h.IconUrl = First(json, "icon_url", "iconUrl");
-                h.Updated = First(json, "date_modified", "dateModified", "updated", "date_updated");
+                h.IconUrl = First(json, "icon_url");
+                h.Updated = First(json, "date_modified");
             }
             catch { }
             return h;
@@ -81,13 +81,6 @@ namespace McRoomLauncher
             }
             return outList;
         }
-
-        // 字符串数组：snake_case 没有就试 camelCase
-        internal static List<string> List(string json, string snake, string camel)
-        {
-            List<string> l = Strings(MiniJson.Section(json, snake));
-            return l.Count > 0 ? l : Strings(MiniJson.Section(json, camel));
-        }
     }
 
     /// <summary>/api/res/project 的 project 对象。</summary>
@@ -114,31 +107,28 @@ namespace McRoomLauncher
             ResProject p = new ResProject();
             try
             {
-                string slug = ResItem.First(json, "slug", "id", "project_id", "projectId");
-                p.Title = ResItem.First(json, "title", "name");
+                string slug = ResItem.First(json, "slug");
+                p.Title = ResItem.First(json, "title");
                 p.TitleText = p.Title.Length > 0 ? p.Title : slug;
-                p.TitleZh = ResItem.First(json, "title_zh", "titleZh", "name_zh", "zh_name");
-                p.Description = ResItem.First(json, "description", "summary");
-                p.DescZh = ResItem.First(json, "description_zh", "descZh", "desc_zh", "descriptionZh");
+                p.TitleZh = ResItem.First(json, "title_zh");
+                p.Description = ResItem.First(json, "description");
+                p.DescZh = ResItem.First(json, "description_zh");
                 p.Body = MiniJson.Str(json, "body");
-                p.Type = ResItem.First(json, "project_type", "projectType", "type");
+                p.Type = ResItem.First(json, "project_type");
                 p.Downloads = MiniJson.Int(json, "downloads", 0);
-                p.Followers = MiniJson.Int(json, "followers", MiniJson.Int(json, "follows", 0));
+                p.Followers = MiniJson.Int(json, "followers", 0);
                 p.Authors = ResItem.Strings(MiniJson.Section(json, "authors"));
                 if (p.Authors.Count == 0)
                 {
                     string author = ResItem.First(json, "author");
                     if (author.Length > 0) p.Authors.Add(author);
                 }
-                // license 可能是 {id,name} 对象，也可能直接是字符串
-                string license = MiniJson.Section(json, "license");
-                p.LicenseName = license.Length > 0
-                    ? ResItem.First(license, "name", "id")
-                    : ResItem.First(json, "license_name", "licenseName", "license");
-                p.GameVersions = ResItem.List(json, "game_versions", "gameVersions");
+                // license 是 {id,name} 对象
+                p.LicenseName = ResItem.First(MiniJson.Section(json, "license"), "name", "id");
+                p.GameVersions = ResItem.Strings(MiniJson.Section(json, "game_versions"));
                 p.Loaders = ResItem.Strings(MiniJson.Section(json, "loaders"));
-                p.IconUrl = ResItem.First(json, "icon_url", "iconUrl");
-                p.PageUrl = ResItem.First(json, "page_url", "pageUrl", "url");
+                p.IconUrl = ResItem.First(json, "icon_url");
+                p.PageUrl = ResItem.First(json, "page_url");
                 if (!p.PageUrl.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
                     && !p.PageUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                 {
@@ -172,33 +162,24 @@ namespace McRoomLauncher
             try
             {
                 v.Id = ResItem.First(json, "id");
-                v.VersionNumber = ResItem.First(json, "version_number", "versionNumber");
+                v.VersionNumber = ResItem.First(json, "version_number");
                 v.DisplayName = ResItem.First(json, "name");
                 if (v.DisplayName.Length == 0) v.DisplayName = v.VersionNumber.Length > 0 ? v.VersionNumber : v.Id;
-                v.Type = ResItem.First(json, "version_type", "versionType", "type");
-                v.Published = ResItem.First(json, "date_published", "datePublished", "published");
-                v.GameVersions = ResItem.List(json, "game_versions", "gameVersions");
+                v.Type = ResItem.First(json, "version_type");
+                v.Published = ResItem.First(json, "date_published");
+                v.GameVersions = ResItem.Strings(MiniJson.Section(json, "game_versions"));
                 v.Loaders = ResItem.Strings(MiniJson.Section(json, "loaders"));
 
-                // 主文件：files[] 里标了 primary 的那个，没有就取第一个；没有 files 就看平铺的键
+                // 主文件：files[] 里标了 primary 的那个，没有就取第一个
                 string file = "";
                 foreach (string f in MiniJson.Objects(MiniJson.Section(json, "files")))
                 {
                     if (file.Length == 0) file = f;
                     if (MiniJson.Bool(f, "primary")) { file = f; break; }
                 }
-                if (file.Length > 0)
-                {
-                    v.FileUrl = ResItem.First(file, "url");
-                    v.FileName = ResItem.First(file, "filename");
-                    v.FileSize = MiniJson.Int(file, "size", 0);
-                }
-                else
-                {
-                    v.FileUrl = ResItem.First(json, "file_url", "fileUrl");
-                    v.FileName = ResItem.First(json, "file_name", "fileName");
-                    v.FileSize = MiniJson.Int(json, "file_size", MiniJson.Int(json, "fileSize", 0));
-                }
+                v.FileUrl = ResItem.First(file, "url");
+                v.FileName = ResItem.First(file, "filename");
+                v.FileSize = MiniJson.Int(file, "size", 0);
             }
             catch { }
             return v;

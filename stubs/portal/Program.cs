@@ -158,7 +158,7 @@ namespace PortalStub
                     User u;
                     if (!users.TryGetValue(qq, out u)) { status = 400; return Err("这个 QQ 还没登录过", "NO_USER", ""); }
                     string pw = MiniJson.Str(body, "password");
-                    if (pw.Length < 6) { status = 400; return Err("密码至少 6 位", "BAD_PASSWORD", ""); }
+                    if (pw.Length < 8) { status = 400; return Err("密码至少 8 位", "BAD_PASSWORD", ""); }
                     if (!TakeCode(qq, MiniJson.Str(body, "code").Trim(), now)) { status = 400; return Err("验证码不对或已过期", "BAD_CODE", ""); }
                     u.Password = pw;
                     return Ok("");
@@ -200,7 +200,7 @@ namespace PortalStub
                     string pw = MiniJson.Str(body, "password"), old = MiniJson.Str(body, "oldPassword");
                     if (me.Password.Length > 0 && old != me.Password) { status = 400; return Err("旧密码不对", "BAD_OLD_PASSWORD", ""); }
                     if (pw == me.Password) { status = 400; return Err("新密码和旧密码一样", "SAME_PASSWORD", ""); }
-                    if (pw.Length < 6) { status = 400; return Err("密码至少 6 位", "BAD_PASSWORD", ""); }
+                    if (pw.Length < 8) { status = 400; return Err("密码至少 8 位", "BAD_PASSWORD", ""); }
                     me.Password = pw;
                     return Ok("");
                 }

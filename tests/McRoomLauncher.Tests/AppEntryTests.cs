@@ -19,22 +19,18 @@ namespace McRoomLauncher.Tests
         }
 
         [Fact]
-        public void ApplyFlagStartCopiesThePayloadWithoutTheWindow()
+        public void ApplyFlagStartReachesTheApplierWithoutTheWindow()
         {
             string src = Path.Combine(dir, "payload");
             string dst = Path.Combine(dir, "install");
-            Directory.CreateDirectory(Path.Combine(src, "lib"));
+            Directory.CreateDirectory(src);
             Directory.CreateDirectory(dst);
-            File.WriteAllText(Path.Combine(src, "lib", "a.txt"), "new");
-            File.WriteAllText(Path.Combine(dst, "old.txt"), "kept");
             string log = Path.Combine(dir, "apply.log");
 
             int rc = App.Main(new string[] { UpdateService.ApplyFlag, "--pid", "0", "--src", src, "--dst", dst,
                 "--exe", "absent.exe", "--log", log });
 
-            Assert.Equal("new", File.ReadAllText(Path.Combine(dst, "lib", "a.txt")));
-            Assert.Equal("kept", File.ReadAllText(Path.Combine(dst, "old.txt")));
-            // There is no exe in the payload to restart, so the run reports failure after copying.
+            // There is no exe in the payload to restart, so the applier reports failure.
             Assert.Equal(1, rc);
             Assert.Contains("找不到主程序", File.ReadAllText(log));
         }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Text;
 using McRoomLauncher;
 using Xunit;
@@ -66,7 +65,7 @@ namespace McRoomLauncher.Tests
         }
 
         [Fact]
-        public void ExistingGzipFileKeepsOtherEntriesAndUpdatesOurs()
+        public void ExistingFileKeepsOtherEntriesAndUpdatesOurs()
         {
             string path = Path.Combine(dir, "servers.dat");
             byte[] friends = Entry(Named(8, "name", Str("Friends")), Named(8, "ip", Str("a.example:1")),
@@ -75,9 +74,7 @@ namespace McRoomLauncher.Tests
             byte[] old = File1(extra, friends,
                 Entry(Named(8, "name", Str("MC联机房间")), Named(8, "ip", Str("old:1")), Named(8, "icon", Str("WFla")),
                     Named(1, "hidden", new byte[] { 0 })));
-            using (FileStream fs = File.Create(path))
-            using (GZipStream gz = new GZipStream(fs, CompressionMode.Compress))
-                gz.Write(old, 0, old.Length);
+            File.WriteAllBytes(path, old);
 
             McServersDat.AddOrUpdate(path, "MC联机房间", "127.0.0.1:25566");
 

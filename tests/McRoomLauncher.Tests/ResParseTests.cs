@@ -59,19 +59,12 @@ namespace McRoomLauncher.Tests
         }
 
         [Fact]
-        public void OtherKeySpellingsAndFileShapes()
+        public void FallbacksAndFileShapes()
         {
-            ResItem h = ResItem.Parse("{\"gallery\":[{\"slug\":\"nested\"}],\"projectId\":\"P2\",\"name\":\"Camel\",\"titleZh\":\"驼峰\",\"updated\":\"2024-01-02\"}");
-            Assert.Equal("P2", h.Key);
-            Assert.Equal("Camel", h.TitleText);
-            Assert.Equal("驼峰", h.TitleZh);
-            Assert.Equal("2024-01-02", h.Updated);
-
-            ResProject p = ResProject.Parse("{\"id\":\"abc\",\"author\":\"solo\",\"license\":\"MIT\",\"url\":\"https://x.test/p/abc\"}");
+            ResProject p = ResProject.Parse("{\"slug\":\"abc\",\"author\":\"solo\",\"page_url\":\"https://x.test/p/abc\"}");
             Assert.Equal("", p.Title);
             Assert.Equal("abc", p.TitleText);
             Assert.Equal(new List<string> { "solo" }, p.Authors);
-            Assert.Equal("MIT", p.LicenseName);
             Assert.Equal("https://x.test/p/abc", p.PageUrl);
 
             ResVersion primary = ResVersion.Parse("{\"id\":\"v1\",\"files\":[{\"url\":\"https://cdn/src.jar\",\"filename\":\"src.jar\",\"size\":1}," +
@@ -79,12 +72,9 @@ namespace McRoomLauncher.Tests
             Assert.Equal("v1", primary.DisplayName);
             Assert.Equal("https://cdn/a.jar", primary.FileUrl);
             Assert.Equal(2048, primary.FileSize);
-            ResVersion first = ResVersion.Parse("{\"id\":\"v2\",\"files\":[{\"url\":\"https://cdn/b.jar\",\"filename\":\"b.jar\"},{\"url\":\"https://cdn/c.jar\"}]}");
+            ResVersion first = ResVersion.Parse("{\"id\":\"v2\",\"version_number\":\"3.0\",\"files\":[{\"url\":\"https://cdn/b.jar\",\"filename\":\"b.jar\"},{\"url\":\"https://cdn/c.jar\"}]}");
+            Assert.Equal("3.0", first.DisplayName);
             Assert.Equal("b.jar", first.FileName);
-            ResVersion flat = ResVersion.Parse("{\"id\":\"v3\",\"versionNumber\":\"3.0\",\"fileUrl\":\"https://cdn/d.jar\",\"fileName\":\"d.jar\",\"fileSize\":77}");
-            Assert.Equal("3.0", flat.DisplayName);
-            Assert.Equal("https://cdn/d.jar", flat.FileUrl);
-            Assert.Equal(77, flat.FileSize);
         }
 
         [Fact]

@@ -1790,10 +1790,14 @@ namespace McRoomLauncher
 
         /// <summary>
         /// True when the version JSON accepts --quickPlayMultiplayer. Without it, joining falls
-        /// back to a servers.dat entry.
+        /// back to a servers.dat entry. A loader version declares its game arguments in its
+        /// parent, so the merged version is read; if the merge fails, the version's own JSON.
         /// </summary>
-        private static bool HasQuickPlayMultiplayerArg(McVersionDetail d)
+        private static bool HasQuickPlayMultiplayerArg(McPaths paths, McVersionDetail d)
         {
+            string err;
+            McResolvedVersion merged = McInherit.Resolve(paths, d, out err);
+            if (merged != null) d = merged.Detail;
             if (d == null || d.GameArgs == null) return false;
             for (int i = 0; i < d.GameArgs.Count; i++)
             {
@@ -1921,10 +1925,7 @@ namespace McRoomLauncher
                 // Versions without quick-play get the target written into servers.dat, and the
                 // quick-join argument is then left empty. If the write fails the argument is still
                 // passed.
-                // A loader version declares its game arguments in its parent, so the merged version
-                // is checked.
-                McResolvedVersion merged = joinTarget.Length > 0 ? McInherit.Resolve(paths, detail, out err) : null;
-                if (joinTarget.Length > 0 && !HasQuickPlayMultiplayerArg(merged != null ? merged.Detail : detail))
+                if (joinTarget.Length > 0 && !HasQuickPlayMultiplayerArg(paths, detail))
                 {
                     try
                     {

@@ -23,8 +23,8 @@ namespace McRoomLauncher
     // 设计原则
     // ---------------------------------------------------------------------
     // * 用 System.Net.HttpWebRequest、System.Threading.Thread、
-    //   System.Security.Cryptography.SHA1。Mojang 端点要求 TLS1.2，所以这里把
-    //   ServicePointManager.SecurityProtocol 显式设为 Ssl3 | Tls | Tls12。
+    //   System.Security.Cryptography.SHA1。Mojang 端点要求 TLS1.2，所以这里用
+    //   AppInfo.EnableModernTls() 把 ServicePointManager.SecurityProtocol 设为 Tls12（能加就加 Tls13）。
     // * 并发下载 + 单文件 SHA1 校验 + 跳过已完整存在的文件（重复安装是空操作）。
     // * 原生库 jar 下载后用自带 zip 解压器（MiniZip）解压到 natives 目录。
     // * 这个类只管安装，不启动游戏。
@@ -70,9 +70,7 @@ namespace McRoomLauncher
                 ServicePointManager.Expect100Continue = false;
 
                 // Mojang 的清单 / 版本 / 库 / 资源全在 HTTPS，需要 TLS1.2。
-                ServicePointManager.SecurityProtocol =
-                    SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls |
-                    SecurityProtocolType.Tls12;
+                AppInfo.EnableModernTls();
             }
             catch
             {
@@ -708,11 +706,14 @@ namespace McRoomLauncher
                 {
                     tr.SetStage("assets", "下载资源文件（" + index.Objects.Count + " 个）");
                     var assetTasks = new List<DownloadTask>();
+                    // 同一 hash 可以对应多个名字，只下一次
+                    var seenHashes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     // 顺序只影响下载先后
                     foreach (KeyValuePair<string, McAssetObject> kv in index.Objects)
                     {
                         McAssetObject obj = kv.Value;
                         if (obj == null || !IsHexHash(obj.Hash)) continue;
+                        if (!seenHashes.Add(obj.Hash)) continue;
                         string sub = obj.Hash.Substring(0, 2);
                         string rel = "objects/" + sub + "/" + obj.Hash;
                         string full;

@@ -386,6 +386,8 @@ namespace McRoomLauncher
                         error = name + " 安装器超时（30 分钟）";
                         return false;
                     }
+                    // 带超时的 WaitForExit 不等异步输出读完，再等一次把最后几行日志收齐
+                    p.WaitForExit();
                     int code = p.ExitCode;
                     if (code != 0)
                     {
@@ -467,15 +469,15 @@ namespace McRoomLauncher
             }
 
             // BMCLAPI 挂了 / 格式不对，再找 NeoForge 官方 Maven。
-            string[] parts = mc.Split('.');  // "1.21.4" → "1","21","4"
-            if (parts.Length < 3 || parts[0] != "1")
+            string[] parts = mc.Split('.');  // "1.21.4" → "1","21","4"；"1.21" → "1","21"
+            if (parts.Length < 2 || parts[0] != "1")
             {
                 error = "获取 NeoForge 版本列表失败：" +
                         (err1.Length > 0 ? err1 : "清单格式不对");
                 return null;
             }
-            // prefix 由 mc 的后两段组成，例如 "1.21.4" → "21.4."
-            string prefix = parts[1] + "." + parts[2] + ".";
+            // prefix 由 mc 的后两段组成，例如 "1.21.4" → "21.4."，没有第三段算 0："1.21" → "21.0."
+            string prefix = parts[1] + "." + (parts.Length > 2 ? parts[2] : "0") + ".";
             string url2 = NeoForgeMavenBase + "/net/neoforged/neoforge/maven-metadata.xml";
             string xml;
             string err2 = "";
@@ -788,7 +790,7 @@ namespace McRoomLauncher
                 info.WorkingDirectory = gameDir;
                 info.UseShellExecute = false;
                 info.CreateNoWindow = true;
-                Process.Start(info);
+                using (Process.Start(info)) { }
                 return true;
             }
             catch (Exception ex)

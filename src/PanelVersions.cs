@@ -475,6 +475,8 @@ namespace McRoomLauncher
         {
             this.busy = busy;
             ApplyBusyUi();
+            // The loader combo and buttons take their enabled state from busy too.
+            RefreshFabricCombo();
         }
 
         public void SetMessage(string text, MsgKind kind)

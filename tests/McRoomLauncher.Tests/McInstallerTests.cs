@@ -177,6 +177,8 @@ namespace McRoomLauncher.Tests
             McProgress last = seen[seen.Count - 1];
             Assert.Equal("done", last.Stage);
             Assert.Equal(100, last.Percent);
+            Assert.Equal((SecurityProtocolType)0, ServicePointManager.SecurityProtocol & SecurityProtocolType.Ssl3);
+            Assert.Equal(SecurityProtocolType.Tls12, ServicePointManager.SecurityProtocol & SecurityProtocolType.Tls12);
 
             List<McInstalledVersion> list = McInstaller.ScanInstalled(paths);
             Assert.Equal("t1", Assert.Single(list).Id);

@@ -587,6 +587,8 @@ namespace McRoomLauncher
                 tr.SetStage("libraries", "下载库文件（" + CountAllowedLibs(detail) + " 个）");
                 var libTasks = new List<DownloadTask>();
                 var natJobs = new List<NativeJob>();
+                // 同一路径只下一次（有的版本 JSON 把同一个库列两遍，一遍带 natives）
+                var libDests = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
                 for (int i = 0; i < detail.Libraries.Count; i++)
                 {
@@ -625,7 +627,7 @@ namespace McRoomLauncher
                     }
 
                     string label = (isNative ? "原生库 " : "库 ") + lib.Name;
-                    AddTask(libTasks, tr, lib.Url, full, lib.Sha1, lib.Size, label);
+                    if (libDests.Add(full)) AddTask(libTasks, tr, lib.Url, full, lib.Sha1, lib.Size, label);
 
                     if (isNative)
                     {

@@ -219,7 +219,8 @@ namespace McRoomLauncher
             // Spread 1.0 puts the transparent rim exactly on the ellipse edge. With 1.6 the edge
             // falls at gradient offset 1/1.6 = 0.625, between the 0.38 and 0.72 stops, so the band
             // is cut off before it fades out completely.
-            g.RadiusX = spread; g.RadiusY = spread;
+            // A relative radius of 0.5 reaches the edge of the bounding box, so spread is halved.
+            g.RadiusX = spread * 0.5; g.RadiusY = spread * 0.5;
             var c = UiKit.Parse("#D9B45F");
             // Alpha is truncated to a byte. For alpha 0.20 the stops are 51, 28 and 9; for the
             // band's 0.07 they are 17, 9 and 3.

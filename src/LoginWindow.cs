@@ -243,8 +243,8 @@ namespace McRoomLauncher
             ApplyTabLook(tabPw, pwMode);
             btnEye.Content = "显示";
             // With showingPlain just reset to false, this copies the plain box back into the
-            // PasswordBox. Typed text therefore survives switching modes while the password is
-            // visible.
+            // PasswordBox if the plain box was showing. Typed text therefore survives switching
+            // modes whichever box it was typed in.
             SyncPlain();
             RefreshButtons();
         }
@@ -274,8 +274,9 @@ namespace McRoomLauncher
             else
             {
                 // Copying in both directions keeps the two password controls equal at every
-                // toggle, so PwText returns the same value whichever one is visible.
-                boxPassword.Password = boxPlain.Text;
+                // toggle, so PwText returns the same value whichever one is visible. Only a shown
+                // plain box holds the current text; a hidden one is stale.
+                if (boxPlain.Visibility == Visibility.Visible) boxPassword.Password = boxPlain.Text;
                 boxPlain.Visibility = Visibility.Collapsed;
                 boxPassword.Visibility = Visibility.Visible;
             }

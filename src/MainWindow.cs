@@ -103,6 +103,7 @@ namespace McRoomLauncher
         private bool passwdPromptSkipped;
         private bool autoLoginTried;
         private bool logFileWarned;
+        private readonly object logFileLock = new object();
         private bool trayTipShown;
 
         /// <summary>
@@ -852,6 +853,8 @@ namespace McRoomLauncher
             }
             catch (Exception ex)
             {
+                // Not launched, so a later try may open it again.
+                updateSetupLaunched = false;
                 Log("安装包运行失败：" + ex.Message);
                 banner.ShowFailed("安装包运行失败：" + ex.Message + "。安装包在这里：" + updater.SetupPath, false);
                 Msg("安装包运行失败：" + ex.Message, MsgKind.Bad);

@@ -864,8 +864,8 @@ namespace McRoomLauncher
 
         /// <summary>
         /// Runs on the UI thread once the settings arrive. It writes frpc.toml, starts the tunnel
-        /// and the room watch, and arms auto-connect for next launch. Any failure before the file
-        /// is written leaves the app disconnected with the buttons re-enabled.
+        /// and the room watch, and arms auto-connect for next launch. Any failure up to the start
+        /// of frpc leaves the app disconnected with the buttons re-enabled.
         /// </summary>
         private void ApplyConn(PortalReply reply, string codeSnapshot, int port)
         {
@@ -916,6 +916,8 @@ namespace McRoomLauncher
             }
             catch (Exception ex)
             {
+                // The relay started above is stopped again, so no session stays open.
+                EndTrafficSession();
                 ApplyBusyUi();
                 Msg("写 frpc.toml 失败：" + ex.Message, MsgKind.Bad);
                 Log("写 frpc.toml 失败：" + ex.Message);
@@ -942,7 +944,19 @@ namespace McRoomLauncher
             connect.ChkAuto.IsChecked = true;
             SaveSettings();
 
-            StartTunnel();
+            if (!StartTunnel())
+            {
+                // frpc did not start: the relay and auto-connect are undone and the UI stays
+                // disconnected, keeping StartTunnel's error message.
+                autoConn = false;
+                connect.ChkAuto.IsChecked = false;
+                SaveSettings();
+                connectedRoom = null;
+                joinAddr = "";
+                EndTrafficSession();
+                ApplyBusyUi();
+                return;
+            }
             StartWatch();
             SetConnectedUi(true);
             RefreshPanels();
@@ -1024,18 +1038,20 @@ namespace McRoomLauncher
             return v;
         }
 
-        private void StartTunnel()
+        private bool StartTunnel()
         {
             try
             {
                 runner.Start(Settings.FrpcExePath, Settings.TomlPath, Path.GetDirectoryName(Settings.TomlPath));
                 Log("隧道启动中（frpc 已拉起）");
                 ArmOnlineFallback();
+                return true;
             }
             catch (Exception ex)
             {
                 Msg("frpc 启动失败：" + ex.Message, MsgKind.Bad);
                 Log("frpc 启动失败：" + ex.Message);
+                return false;
             }
         }
 
@@ -1412,9 +1428,13 @@ namespace McRoomLauncher
         {
             try
             {
-                FileInfo fi = new FileInfo(Settings.LogPath);
-                if (fi.Exists && fi.Length > 256 * 1024) File.WriteAllText(Settings.LogPath, "", new UTF8Encoding(false));
-                File.AppendAllText(Settings.LogPath, line + "\r\n", new UTF8Encoding(false));
+                // frpc and game output arrive on worker threads; one writer at a time.
+                lock (logFileLock)
+                {
+                    FileInfo fi = new FileInfo(Settings.LogPath);
+                    if (fi.Exists && fi.Length > 256 * 1024) File.WriteAllText(Settings.LogPath, "", new UTF8Encoding(false));
+                    File.AppendAllText(Settings.LogPath, line + "\r\n", new UTF8Encoding(false));
+                }
             }
             catch (Exception ex)
             {

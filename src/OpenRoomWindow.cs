@@ -224,6 +224,8 @@ namespace McRoomLauncher
                 if (cooldown <= 0) { timer.Stop(); Info("可以再试了。", false); }
                 RefreshButtons();
             };
+            // A closed dialog stops its countdown.
+            Closed += delegate { timer.Stop(); };
 
             // Only focus the name when there is something to edit and the hours are usable; the
             // caret goes to the end so typing appends.

@@ -286,7 +286,7 @@ namespace McRoomLauncher
             logTail.IsReadOnly = true;
             logTail.AcceptsReturn = true;
             logTail.TextWrapping = TextWrapping.Wrap;   // 只读日志按可用宽度换行
-            logTail.VerticalScrollBarVisibility = ScrollBarVisibility.Disabled;
+            logTail.VerticalScrollBarVisibility = ScrollBarVisibility.Hidden;   // 不显示滚动条，但能滚到末尾
             logTail.HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled;
             logTail.FontFamily = new FontFamily("Consolas");
             logTail.FontSize = 11.5;
@@ -380,8 +380,8 @@ namespace McRoomLauncher
             string t = text == null ? "" : text.TrimEnd();
             logTail.Text = t;
             logTail.Visibility = t.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
-            // The box has no scroll bars and a fixed height of 92, so scrolling to the end keeps
-            // the newest lines in view when the text is taller than that.
+            // The box hides its vertical scroll bar and has a fixed height of 92, so scrolling to
+            // the end keeps the newest lines in view when the text is taller than that.
             logTail.ScrollToEnd();
         }
 

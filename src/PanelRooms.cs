@@ -175,6 +175,8 @@ namespace McRoomLauncher
             loggedOutCard.Visibility = Visibility.Visible;
             loggedOutBox.Visibility = Visibility.Visible;
             statText.Visibility = Visibility.Collapsed;
+            // The previous account's counts are not shown after the next login.
+            statText.Text = "我的房间 —";
             staleText.Visibility = Visibility.Collapsed;
             listBox.Visibility = Visibility.Collapsed;
             emptyText.Visibility = Visibility.Collapsed;
@@ -209,6 +211,8 @@ namespace McRoomLauncher
             // Non-admins have the stats text cleared, so an earlier admin session's numbers are
             // not left behind.
             if (!isAdmin) adminText.Text = "—";
+            // A connected state set while the button was hidden is applied now.
+            ApplyConnectButton();
             ApplyOpenButton();
             ApplyQuotaLine();
         }

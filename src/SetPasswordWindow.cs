@@ -191,6 +191,8 @@ namespace McRoomLauncher
             Closing += (s, e) =>
             {
                 // 各路关闭（保存成功后自动关、Esc、叉号、父窗口关）最后都经过这一处
+                // While a save is in flight the window stays open, like Dismiss, so the reply decides.
+                if (busy) { e.Cancel = true; return; }
                 if (!closing) Skipped = !Succeeded;
                 // Wipes whatever is still typed, whichever way the window closes.
                 ClearBoxes();

@@ -308,10 +308,9 @@ namespace McRoomLauncher
                     var lines = new System.Collections.Generic.List<string>();
                     if (File.Exists(SettingsPath))
                     {
-                        // If the file cannot be read, this starts from an empty list, and the
-                        // write below then leaves only the one key in the file.
-                        try { lines.AddRange(File.ReadAllLines(SettingsPath, Encoding.UTF8)); }
-                        catch { lines.Clear(); }
+                        // If the file cannot be read, the error goes to the catch below and the
+                        // file is left as it is, so the other keys are not lost.
+                        lines.AddRange(File.ReadAllLines(SettingsPath, Encoding.UTF8));
                     }
                     // The key is written as given, not lowercased. Lookups ignore case, so later
                     // reads still match it.

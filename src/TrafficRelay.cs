@@ -123,6 +123,8 @@ namespace McRoomLauncher
                 // itself.
                 snapshot = clients.ToArray();
                 clients.Clear();
+                // The sessions dropped here are no longer counted; their Serve does not decrement.
+                conns = 0;
             }
             for (int i = 0; i < snapshot.Length; i++)
             {
@@ -239,9 +241,9 @@ namespace McRoomLauncher
                 {
                     return;  // Stop 已关监听
                 }
-                Interlocked.Increment(ref conns);
                 lock (gate)
                 {
+                    Interlocked.Increment(ref conns);
                     clients.Add(c);
                 }
                 try { c.NoDelay = true; } catch { }
@@ -286,11 +288,11 @@ namespace McRoomLauncher
                 {
                     try { up.Close(); } catch { }
                 }
-                // This runs once per accepted connection, matching the Increment in AcceptLoop.
-                Interlocked.Decrement(ref conns);
+                // Only a session still in the list is uncounted here, matching the Increment in
+                // AcceptLoop; Stop already uncounted the ones it dropped, before any new Start.
                 lock (gate)
                 {
-                    clients.Remove(client);
+                    if (clients.Remove(client)) Interlocked.Decrement(ref conns);
                 }
             }
         }

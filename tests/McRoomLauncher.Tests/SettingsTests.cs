@@ -50,6 +50,12 @@ namespace McRoomLauncher.Tests
                 s.Save();
                 Assert.Equal("server", Settings.ReadKey("updatesource"));
                 Assert.Equal("3.8.4", Settings.ReadKey("updatesourcever"));
+
+                // A file that can't be read right now (another handle shares only writing) stays whole.
+                string before = File.ReadAllText(Settings.SettingsPath);
+                using (new FileStream(Settings.SettingsPath, FileMode.Open, FileAccess.Read, FileShare.Write))
+                    Settings.UpdateKey("updatesource", "github");
+                Assert.Equal(before, File.ReadAllText(Settings.SettingsPath));
             }
         }
 

@@ -501,7 +501,8 @@ namespace McRoomLauncher
 
         private string ShowAddr(RoomInfo sel)
         {
-            if (connectedUi && joinAddr.Length > 0) return joinAddr;
+            // The tunnel's address belongs to the connected room, not to another room picked meanwhile.
+            if (connectedUi && joinAddr.Length > 0 && (sel == null || connectedRoom == null || sel.Code == connectedRoom.Code)) return joinAddr;
             if (sel != null && sel.JoinAddr.Length > 0) return sel.JoinAddr;
             return "";
         }

@@ -1299,7 +1299,8 @@ namespace McRoomLauncher
         private void CopyInvite()
         {
             if (joinAddr.Length == 0) { Msg("还没有进房地址，先连接房间。", MsgKind.Warn); return; }
-            RoomInfo r = CurrentSelection();
+            // The code goes with the address: the connected room's, whatever row is picked now.
+            RoomInfo r = connectedRoom ?? CurrentSelection();
             string rc = (r != null && r.Code != null) ? r.Code.Trim() : (selectedCode == null ? "" : selectedCode.Trim());
             StringBuilder sb = new StringBuilder();
             sb.Append("我在【zalmeza】开了一间 MC 房间：");

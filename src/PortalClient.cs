@@ -299,6 +299,7 @@ namespace McRoomLauncher
                         // On an HTTP error status, destPath is never opened, so an existing file
                         // there stays untouched.
                         reply.Status = (int)hr.StatusCode;
+                        hr.Close();
                     }
                     catch { reply.NetworkFail = true; }
                 }
@@ -547,8 +548,7 @@ namespace McRoomLauncher
             }
 
             // Only non-2xx bodies get their Error, Code and RetryAfterSec fields parsed. A 2xx
-            // body must also carry "ok": true, unless requireOk is false, and requireOk is ignored
-            // here.
+            // body must also carry "ok": true, unless requireOk is false.
             if (!reply.NetworkFail)
             {
                 if (reply.Status >= 400)
@@ -560,7 +560,7 @@ namespace McRoomLauncher
                     // Error is never empty for statuses of 400 or more.
                     if (reply.Error.Length == 0) reply.Error = "门户返回 HTTP " + reply.Status;
                 }
-                else if (!MiniJson.Bool(reply.Body, "ok"))
+                else if (requireOk && !MiniJson.Bool(reply.Body, "ok"))
                 {
                     string e = MiniJson.Str(reply.Body, "error");
                     reply.Error = e.Length > 0 ? e : "门户返回了看不懂的内容";

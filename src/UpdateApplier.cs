@@ -125,7 +125,8 @@ namespace McRoomLauncher
             // the exe name, such as "x-MC联机启动器.exe.config", also counts as the main exe being
             // stuck.
             bool roomStuck = failed.ToString().IndexOf(exe, StringComparison.OrdinalIgnoreCase) >= 0;
-            int rc = roomStuck ? 1 : 0;
+            // Any file left old fails the run, not only the main exe.
+            int rc = failed.Length > 0 ? 1 : 0;
             string who = roomStuck ? "(安装目录里的主程序维持旧版)" : targetExe;
             try
             {
@@ -191,9 +192,11 @@ namespace McRoomLauncher
                     // GetProcessById throws ArgumentException once the process is gone, and the
                     // catch treats that as exited. Polling every 200 ms makes 120000 ms about 600
                     // checks.
-                    Process p = Process.GetProcessById(pid);
-                    if (p == null) return true;
-                    if (p.HasExited) return true;
+                    using (Process p = Process.GetProcessById(pid))
+                    {
+                        if (p == null) return true;
+                        if (p.HasExited) return true;
+                    }
                 }
                 catch { return true; } // 进程已不在了
                 Thread.Sleep(200);

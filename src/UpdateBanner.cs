@@ -79,7 +79,8 @@ namespace McRoomLauncher
 
             progressGrid = new Grid();
             progressGrid.Height = 6;
-            progressGrid.MaxWidth = 420;
+            // A set width: left-aligned with only empty borders inside, the grid would size to 0.
+            progressGrid.Width = 420;
             progressGrid.HorizontalAlignment = HorizontalAlignment.Left;
             Border track = new Border();
             track.Background = UiKit.BrPoolTrack;

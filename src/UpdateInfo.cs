@@ -109,7 +109,10 @@ namespace McRoomLauncher
                         if (c == '\\' && j + 1 < arrayBody.Length)
                         {
                             j++; char e = arrayBody[j];
-                            if (e == 'n') sb.Append('\n');
+                            int code;
+                            // \uXXXX, as JSON writers escape non-ASCII text; surrogate pairs join up in sb.
+                            if (e == 'u' && j + 4 < arrayBody.Length && int.TryParse(arrayBody.Substring(j + 1, 4), System.Globalization.NumberStyles.HexNumber, null, out code)) { sb.Append((char)code); j += 4; }
+                            else if (e == 'n') sb.Append('\n');
                             else if (e == 'r') sb.Append('\r');
                             else if (e == 't') sb.Append('\t');
                             else sb.Append(e);

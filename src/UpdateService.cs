@@ -76,7 +76,7 @@ namespace McRoomLauncher
                     r = PortalClient.FetchUrl(url, AppInfo.EffTimeoutMs(AppInfo.UpdateGithubManifestTimeoutMs));
                 }
                 else r = PortalClient.GetUpdateManifest();
-                // 2xx 时只看正文能不能解析：清单没有 "ok":true，Send 填的 Error 不算数
+                // 2xx 时只看正文能不能解析：清单没有 "ok":true，GetUpdateManifest 也不要求它
                 UpdateInfo got;
                 string err = "";
                 if (r.Ok && UpdateInfo.TryParse(r.Body, out got, out err))

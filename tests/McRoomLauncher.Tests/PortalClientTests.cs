@@ -34,6 +34,7 @@ namespace McRoomLauncher.Tests
                 string p = ctx.Request.Url.AbsolutePath;
                 if (p == "/api/auth/code") LocalHttp.Reply(ctx, 429, "{\"ok\":false,\"error\":\"太频繁\",\"code\":\"RATE\",\"retryAfterSec\":42}");
                 else if (p == "/api/auth/me") LocalHttp.Reply(ctx, 200, "{\"user\":{\"qq\":\"1\"}}");
+                else if (p == "/dl/latest.json") LocalHttp.Reply(ctx, 200, "{\"version\":\"9.9.9\"}");
                 else LocalHttp.Reply(ctx, 500, "oops");
             }))
             {
@@ -49,6 +50,10 @@ namespace McRoomLauncher.Tests
                 r = PortalClient.AuthMe("t");
                 Assert.True(r.Ok);
                 Assert.Equal("门户返回了看不懂的内容", r.Error);
+                // The update manifest has no "ok" and needs none.
+                r = PortalClient.GetUpdateManifest();
+                Assert.True(r.Ok);
+                Assert.Equal("", r.Error);
 
                 // An error body that isn't JSON falls back to the status.
                 r = PortalClient.RoomsMine("t");

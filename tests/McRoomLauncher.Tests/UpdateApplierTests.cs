@@ -40,6 +40,29 @@ namespace McRoomLauncher.Tests
         }
 
         [Fact]
+        public void ASupportFileLeftOldFailsTheRunEvenWhenTheRestartWorks()
+        {
+            using (TempDir d = new TempDir())
+            {
+                string src = d.File("payload"), dst = d.File("install"), log = d.File("log.txt");
+                Directory.CreateDirectory(Path.Combine(src, "lib"));
+                Directory.CreateDirectory(dst);
+                // An exe that starts here, so only the support file can fail; "lib" in the install is a file, so lib/a.dll can't be written.
+                File.WriteAllText(Path.Combine(src, Exe), "#!/bin/sh\nexit 0\n");
+                System.Diagnostics.Process.Start("chmod", "+x \"" + Path.Combine(src, Exe) + "\"").WaitForExit();
+                File.WriteAllText(Path.Combine(src, "lib", "a.dll"), "new dll");
+                File.WriteAllText(Path.Combine(dst, "lib"), "in the way");
+
+                int rc = UpdateApplier.Run(new[] { "--apply", "--pid", "0", "--src", src, "--dst", dst, "--exe", Exe, "--log", log });
+
+                string text = File.ReadAllText(log);
+                Assert.Contains("已重启：", text);
+                Assert.Equal(1, rc);
+                Assert.Contains("更新未完全成功", text);
+            }
+        }
+
+        [Fact]
         public void TheBuiltExeCarriesAppInfoVersionForTheReport()
         {
             string exe = typeof(AppInfo).Assembly.Location;

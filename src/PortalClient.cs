@@ -15,7 +15,7 @@ namespace McRoomLauncher
         public int RetryAfterSec;
         /// <summary>
         /// Ok needs a response that arrived with a 2xx status. Send also fills Error when the body
-        /// lacks "ok": true, so a caller should check Error as well.
+        /// lacks "ok": true where the call requires it, so a caller should check Error as well.
         /// </summary>
         public bool Ok { get { return !NetworkFail && Status >= 200 && Status < 300; } }
         public bool Is401 { get { return !NetworkFail && Status == 401; } }
